@@ -32,7 +32,7 @@ public sealed record CallStateSnapshot(
 {
     public static CallStateSnapshot Idle { get; } = new();
 
-    public bool IsLive => Phase is CallPhase.Starting or CallPhase.Outgoing or CallPhase.Incoming or CallPhase.Active;
+    public bool IsLive => Phase is CallPhase.Connecting or CallPhase.Outgoing or CallPhase.Incoming or CallPhase.Active;
 
     public bool IsTerminal => Phase is CallPhase.Ended or CallPhase.Failed;
 
@@ -42,7 +42,7 @@ public sealed record CallStateSnapshot(
 
     public bool IsOutgoing => Phase == CallPhase.Outgoing;
 
-    public bool IsConnectingOrActive => Phase is CallPhase.Starting or CallPhase.Active;
+    public bool IsConnectingOrActive => Phase is CallPhase.Connecting or CallPhase.Active;
 
     public bool IsVideoCall => MediaType == CallMediaType.Video || VideoNegotiated;
 
@@ -51,14 +51,14 @@ public sealed record CallStateSnapshot(
         VideoNegotiated ||
         (MediaType == CallMediaType.Audio && VideoUpgradeAvailable);
 
-    public bool CanControlAudio => Phase is CallPhase.Starting or CallPhase.Active;
+    public bool CanControlAudio => Phase is CallPhase.Connecting or CallPhase.Active;
 
     public bool CanControlVideo =>
         Phase == CallPhase.Active &&
         HasVideoControl &&
-        VideoUpgradeState is not (VideoUpgradeState.Requesting or VideoUpgradeState.RemoteOffered or VideoUpgradeState.Negotiating);
+        VideoUpgradeState is not (VideoUpgradeState.Preparing or VideoUpgradeState.WaitingOffer or VideoUpgradeState.Negotiating);
 
-    public bool CanHangup => Phase is CallPhase.Starting or CallPhase.Active;
+    public bool CanHangup => Phase is CallPhase.Connecting or CallPhase.Active;
 
     public string Initials => TextHelpers.Initials(PeerName);
 

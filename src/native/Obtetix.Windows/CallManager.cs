@@ -662,7 +662,7 @@ public sealed class CallManager
         });
         try
         {
-            await _media.PrepareVideoUpgradeAsync(key, desired: true, CancellationToken.None);
+            await _media.PrepareVideoUpgradeAsync(key, captureLocal: true, CancellationToken.None);
         }
         catch (Exception error)
         {

@@ -224,7 +224,7 @@ public sealed class CryptoEngine
                 SenderId = realtimeEvent.SenderId,
                 Text = operation.Value.Text,
                 CreatedAt = realtimeEvent.CreatedAt,
-                Status = realtimeEvent.SenderId == _userId ? MessageStatus.Sent : MessageStatus.Read
+                Status = realtimeEvent.SenderId == _userId ? MessageStatus.Sent : MessageStatus.Received
             };
             _persistent.StateBase64 = operation.StateBase64;
             _persistent.Messages[record.LocalId] = record;

@@ -48,7 +48,7 @@ public sealed record CallMediaEvent(
         new(key, CallMediaEventType.IceCandidate, Candidate: candidate, SdpMid: sdpMid, SdpMLineIndex: sdpMLineIndex);
 
     public static CallMediaEvent Connection(MediaSessionKey key, WebRtcConnectionState state) =>
-        new(key, CallMediaEventType.Connection, ConnectionState: state);
+        new(key, CallMediaEventType.ConnectionState, ConnectionState: state);
 
     public static CallMediaEvent Diagnostic(MediaSessionKey key, string code) =>
         new(key, CallMediaEventType.Diagnostic, DiagnosticCode: code);
@@ -58,7 +58,7 @@ public sealed record CallMediaEvent(
         CallVideoTrackRole role,
         ImageSource source,
         bool available) =>
-        new(key, CallMediaEventType.VideoSourceChanged, VideoRole: role, VideoSource: source, VideoAvailable: available);
+        new(key, CallMediaEventType.VideoSource, VideoRole: role, VideoSource: source, VideoAvailable: available);
 
     public static CallMediaEvent Failure(MediaSessionKey key) =>
         new(key, CallMediaEventType.Failure);

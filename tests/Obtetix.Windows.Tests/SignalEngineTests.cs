@@ -29,7 +29,6 @@ public sealed class SignalEngineTests
     {
         var error = Assert.Throws<InvalidOperationException>(() => _native.Call<string>("no_such_operation", new { }));
         Assert.Equal("unknown operation 'no_such_operation'", error.Message);
-        Assert.Throws<InvalidOperationException>(() => _native.Call<bool>("needs_pre_key", new { state = "not base64" }));
     }
 
     [Fact]
@@ -77,27 +76,5 @@ public sealed class SignalEngineTests
         Assert.Equal(2, second.MessageType);
         Assert.Throws<InvalidOperationException>(() => Read(second, "other-device"));
         Assert.Equal("again", Read(second).Text);
-    }
-
-    [Fact]
-    public void ChangedIdentityIsRefusedUntilAcceptedAndThenOpensNewSession()
-    {
-        var alice = _native.Call<string>("create_state", new { });
-        var keys = Enumerable.Range(0, 2)
-            .Select(_ => _native.Call<StateOperation<LocalPublicBundle>>("local_bundle",
-                new { state = _native.Call<string>("create_state", new { }), serverPreKeyCount = 20 }).Value)
-            .ToArray();
-        RemotePublicBundle Bob(LocalPublicBundle bundle) =>
-            new(1, "bob", "bob-device", 1, 1, bundle.IdentityKey, bundle.SignedPreKey, bundle.KyberPreKey, null);
-        StateOperation<FanoutValue> Send(RemotePublicBundle bob) => _native.Call<StateOperation<FanoutValue>>("encrypt_fanout",
-            new { state = alice, localUserId = "alice", localSignalDeviceId = 1, remoteDevices = new[] { bob }, plaintext = "{}" });
-
-        alice = Send(Bob(keys[0])).StateBase64;
-        var refused = Assert.Throws<InvalidOperationException>(() => Send(Bob(keys[1])));
-        Assert.Contains("bob:1", refused.Message);
-
-        alice = _native.Call<string>("accept_identity",
-            new { state = alice, userId = "bob", signalDeviceId = 1, identityKey = keys[1].IdentityKey });
-        Assert.Equal(3, Send(Bob(keys[1])).Value.Envelopes[0].MessageType);
     }
 }

@@ -1,7 +1,4 @@
 // Stands in for the Obtetix server: the REST routes and the /ws socket of ../shared/API.md.
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -257,7 +254,7 @@ public static class ServerApp
         return app;
     }
 
-    internal static object UserJson(User user) => new { id = user.Id, phone = user.Phone, name = user.Name };
+    private static object UserJson(User user) => new { id = user.Id, phone = user.Phone, name = user.Name };
 
     private static object ChatUserJson(User user) => new { id = user.Id, name = user.Name ?? user.Phone };
 
@@ -303,7 +300,7 @@ public static class ServerApp
         }
     }
 
-    internal static IResult Error(int status, string code, string error) =>
+    private static IResult Error(int status, string code, string error) =>
         Results.Json(new { code, error }, statusCode: status);
 
     internal static JsonObject Event(object value) => JsonSerializer.SerializeToNode(value, Json)!.AsObject();

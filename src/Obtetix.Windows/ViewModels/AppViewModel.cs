@@ -449,7 +449,6 @@ public sealed class AppViewModel : ObservableObject
         _pollSecret = "";
         IsQrLoading = true;
         QrImage = null;
-        ErrorMessage = "";
         StatusMessage = "Генерируем QR-код";
         QrExpiresText = "";
         try

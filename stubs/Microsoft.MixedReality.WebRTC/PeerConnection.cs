@@ -1,7 +1,8 @@
 // Stand-in for the Microsoft.MixedReality.WebRTC package (not served by NuGet here; its native part is
 // Windows-only). A plain media engine with no network or capture devices: offers and answers list the
 // transceivers, ICE "connects" over one loopback host candidate once both descriptions are set, and
-// device sources deliver no frames. Only the members the app calls are here.
+// cameras and remote video tracks deliver a blank frame a few times a second. Only the members the app
+// calls are here.
 using System.Text;
 
 namespace Microsoft.MixedReality.WebRTC;
@@ -53,17 +54,24 @@ public sealed class Transceiver
 
     internal Transceiver(MediaKind kind) => MediaKind = kind;
 
+    internal RemoteVideoTrack? RemoteTrack { get; set; }
+
     public MediaKind MediaKind { get; }
     public Direction DesiredDirection { get; set; } = Direction.SendReceive;
     public LocalAudioTrack? LocalAudioTrack { get; set; }
     public LocalVideoTrack? LocalVideoTrack { get; set; }
 }
 
+/// <summary>The peer's video on one transceiver: blank frames from the connection's ICE connect until its Dispose.</summary>
 public sealed class RemoteVideoTrack
 {
-#pragma warning disable CS0067 // no media flows, so no frame is ever raised
+    private BlankVideoFeed? _feed;
+
     public event Argb32VideoFrameDelegate? Argb32VideoFrameReady;
-#pragma warning restore CS0067
+
+    internal void Start() => _feed ??= new BlankVideoFeed(frame => Argb32VideoFrameReady?.Invoke(frame));
+
+    internal void Stop() => _feed?.Dispose();
 }
 
 public class PeerConnection : IDisposable
@@ -112,12 +120,22 @@ public class PeerConnection : IDisposable
             .Where(line => line.StartsWith("m=", StringComparison.Ordinal))
             .Select(line => line.StartsWith("m=video", StringComparison.Ordinal) ? MediaKind.Video : MediaKind.Audio)
             .ToList();
-        for (var index = _transceivers.Count; index < kinds.Count; index++)
+        for (var index = 0; index < kinds.Count; index++)
         {
-            _transceivers.Add(new Transceiver(kinds[index]));
-            if (kinds[index] == MediaKind.Video)
+            if (index == _transceivers.Count)
             {
-                VideoTrackAdded?.Invoke(new RemoteVideoTrack());
+                _transceivers.Add(new Transceiver(kinds[index]));
+            }
+            // The peer sends video on every video transceiver that its description lists, an offer's or an answer's.
+            var transceiver = _transceivers[index];
+            if (kinds[index] == MediaKind.Video && transceiver.RemoteTrack is null)
+            {
+                transceiver.RemoteTrack = new RemoteVideoTrack();
+                VideoTrackAdded?.Invoke(transceiver.RemoteTrack);
+                if (_connected)
+                {
+                    transceiver.RemoteTrack.Start();
+                }
             }
         }
         RemoteDescription = message.Content;
@@ -130,6 +148,10 @@ public class PeerConnection : IDisposable
 
     public void Dispose()
     {
+        foreach (var transceiver in _transceivers)
+        {
+            transceiver.RemoteTrack?.Stop();
+        }
         if (Initialized && _connected)
         {
             IceStateChanged?.Invoke(IceConnectionState.Closed);
@@ -176,6 +198,10 @@ public class PeerConnection : IDisposable
         });
         IceStateChanged?.Invoke(IceConnectionState.Checking);
         IceStateChanged?.Invoke(IceConnectionState.Connected);
+        foreach (var transceiver in _transceivers)
+        {
+            transceiver.RemoteTrack?.Start();
+        }
     }
 
     private void RequireInitialized()

@@ -1,4 +1,5 @@
-// Stands in for the Obtetix server: the REST routes and the /ws socket of ../shared/API.md.
+// Stands in for the Obtetix server: the REST routes that ApiClient calls and the /ws socket whose
+// events RealtimeClient sends and receives.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

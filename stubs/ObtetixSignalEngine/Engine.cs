@@ -1,6 +1,6 @@
-// Plain stand-in for the native Signal engine: the six operations of ../shared/API.md with real
-// encryption from the base class library (an ECDH P-256 identity key per state, HKDF-SHA256 and
-// AES-256-GCM to each recipient's identity key) and no ratchet. State is an opaque base64 JSON blob.
+// Plain stand-in for the native Signal engine: the six operations that CryptoEngine calls through
+// NativeSignalEngine, with real encryption from the base class library (an ECDH P-256 identity key per
+// state, HKDF-SHA256 and AES-256-GCM to each recipient's identity key) and no ratchet. State is an opaque base64 JSON blob.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;

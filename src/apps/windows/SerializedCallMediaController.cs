@@ -3,12 +3,17 @@ namespace Obtetix.Windows;
 /// <summary>
 /// Hands each call to the wrapped controller one at a time. Its media events are passed on in order
 /// from a queue of their own, so a handler that calls back into the controller never waits on itself.
+/// They run on the synchronization context current when the controller is made (the UI thread in the
+/// app), so CallManager sees them on the same thread as its commands; without one, on the thread pool.
 /// </summary>
 public sealed class SerializedCallMediaController(ICallMediaController inner) : ICallMediaController
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly object _eventsLock = new();
     private Task _events = Task.CompletedTask;
+    private readonly TaskScheduler _eventScheduler = SynchronizationContext.Current is null
+        ? TaskScheduler.Default
+        : TaskScheduler.FromCurrentSynchronizationContext();
 
     public Task StartAsync(CallMediaStart request, CancellationToken cancellationToken) =>
         RunAsync(() => inner.StartAsync(request with { OnEvent = value => Post(request.OnEvent, value) }, cancellationToken));
@@ -84,7 +89,7 @@ public sealed class SerializedCallMediaController(ICallMediaController inner) : 
     {
         lock (_eventsLock)
         {
-            _events = _events.ContinueWith(_ => handler(value), TaskScheduler.Default).Unwrap();
+            _events = _events.ContinueWith(_ => handler(value), _eventScheduler).Unwrap();
         }
         return Task.CompletedTask;
     }

@@ -203,4 +203,61 @@ public sealed class CallManagerTests
         await Eventually.True(() => Phase == CallPhase.Failed, "failed call");
         Assert.Equal("Соединение с сервером потеряно", _calls.State.ErrorText);
     }
+
+    [Fact]
+    public async Task TimersChangeTheCallOnTheContextTheManagerIsMadeOn()
+    {
+        var context = new SingleThreadContext();
+        var threads = new ConcurrentQueue<int>();
+        CallManager calls = null!;
+        await context.Run(async () =>
+        {
+            calls = new CallManager(
+                new SerializedCallMediaController(_media),
+                _ => Task.FromResult(new IceConfig([], "")),
+                (_, _) => Task.FromResult(true),
+                () => Task.CompletedTask,
+                () => _callId,
+                connectTimeout: TimeSpan.FromMilliseconds(100));
+            calls.StateChanged += _ => threads.Enqueue(Environment.CurrentManagedThreadId);
+            Assert.True(await calls.StartCallAsync("chat-1", "peer", "Peer Name"));
+            await calls.OnEventAsync(new CallEvent("call.accept", _callId, "chat-1", "peer", "Peer Name", CallMediaType.Audio, Upgrade));
+        });
+
+        await Eventually.True(() => calls.State.Phase == CallPhase.Failed, "connect timeout");
+        Assert.Equal("Не удалось установить соединение", calls.State.ErrorText);
+        Assert.All(threads, id => Assert.Equal(context.ThreadId, id));
+    }
+}
+
+/// <summary>A synchronization context that runs what is posted to it on one thread of its own, as the UI thread does.</summary>
+internal sealed class SingleThreadContext : SynchronizationContext
+{
+    private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+    public SingleThreadContext()
+    {
+        var thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true };
+        thread.Start();
+        ThreadId = thread.ManagedThreadId;
+    }
+
+    public int ThreadId { get; }
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+    public Task Run(Func<Task> work)
+    {
+        var done = new TaskCompletionSource();
+        Post(async _ =>
+        {
+            try { await work(); done.SetResult(); }
+            catch (Exception error) { done.SetException(error); }
+        }, null);
+        return done.Task;
+    }
 }

@@ -15,6 +15,11 @@ public sealed class CallManager
     private readonly HashSet<string> _handledUpgradeRequestIds = new(StringComparer.Ordinal);
     private readonly HashSet<string> _handledUpgradeOfferIds = new(StringComparer.Ordinal);
     private readonly HashSet<string> _handledUpgradeAnswerIds = new(StringComparer.Ordinal);
+    // Timers run on the synchronization context the manager is made on (the UI thread in the app),
+    // so they never touch the call state at the same time as commands and events.
+    private readonly TaskScheduler _timerScheduler = SynchronizationContext.Current is null
+        ? TaskScheduler.Default
+        : TaskScheduler.FromCurrentSynchronizationContext();
 
     private int _mediaGeneration;
     private MediaSessionKey? _mediaKey;
@@ -277,7 +282,7 @@ public sealed class CallManager
 
         var cts = new CancellationTokenSource();
         _signalingGraceCts = cts;
-        _ = Task.Run(async () =>
+        _ = RunTimer(async () =>
         {
             try
             {
@@ -882,7 +887,7 @@ public sealed class CallManager
         CancelAndDispose(ref _videoUpgradeTimeoutCts);
         var cts = new CancellationTokenSource();
         _videoUpgradeTimeoutCts = cts;
-        _ = Task.Run(async () =>
+        _ = RunTimer(async () =>
         {
             try
             {
@@ -1043,7 +1048,7 @@ public sealed class CallManager
         SetState(_state with { StatusText = "Восстановление соединения..." });
         var cts = new CancellationTokenSource();
         _disconnectGraceCts = cts;
-        _ = Task.Run(async () =>
+        _ = RunTimer(async () =>
         {
             try
             {
@@ -1066,7 +1071,7 @@ public sealed class CallManager
         CancelAndDispose(ref _connectTimeoutCts);
         var cts = new CancellationTokenSource();
         _connectTimeoutCts = cts;
-        _ = Task.Run(async () =>
+        _ = RunTimer(async () =>
         {
             try
             {
@@ -1089,7 +1094,7 @@ public sealed class CallManager
         CancelAndDispose(ref _durationTickerCts);
         var cts = new CancellationTokenSource();
         _durationTickerCts = cts;
-        _ = Task.Run(async () =>
+        _ = RunTimer(async () =>
         {
             while (!cts.IsCancellationRequested)
             {
@@ -1198,6 +1203,9 @@ public sealed class CallManager
     }
 
     private bool Current(string? callId) => !string.IsNullOrWhiteSpace(callId) && _state.CallId == callId;
+
+    private Task RunTimer(Func<Task> timer) =>
+        Task.Factory.StartNew(timer, CancellationToken.None, TaskCreationOptions.DenyChildAttach, _timerScheduler).Unwrap();
 
     private void SetState(CallStateSnapshot state)
     {

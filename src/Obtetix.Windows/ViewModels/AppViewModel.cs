@@ -731,17 +731,21 @@ public sealed class AppViewModel : ObservableObject
         if (text.Length == 0) return;
         if (text.Length > 16_000) { ErrorMessage = "Сообщение слишком длинное"; return; }
         DraftMessage = "";
+        var queued = false;
         await GuardAsync(async () =>
         {
             var chatId = ActiveChat.ChatId;
             var bundles = await LoadEncryptionBundlesAsync(chatId);
             var clientMsgId = Guid.NewGuid().ToString();
             var record = await _crypto.EncryptMessageAsync(chatId, clientMsgId, text, bundles);
+            queued = true;
             UpsertMessage(MessageFromCrypto(record));
             if (_realtime is null || !await _realtime.SendE2EEMessageAsync(
                     chatId, clientMsgId, record.PendingEnvelopes))
                 ErrorMessage = "Соединение восстанавливается. Сообщение осталось в защищённой очереди.";
         });
+        // Text that never reached the encrypted outbox goes back to the draft, unless the session was lost.
+        if (!queued && _session is not null) DraftMessage = DraftMessage.Length == 0 ? text : text + " " + DraftMessage;
     }
 
     // Rebuild only an outbox record that is still a genuine reply to its failed
@@ -755,7 +759,7 @@ public sealed class AppViewModel : ObservableObject
         var bundles = await LoadEncryptionBundlesAsync(chatId);
         var replacement = await _crypto.EncryptMessageAsync(
             chatId, clientMsgId, current.Text, bundles, current.CreatedAt);
-        UpsertMessage(MessageFromCrypto(replacement));
+        Dispatch(() => UpsertMessage(MessageFromCrypto(replacement)));
         if (!await _realtime.SendE2EEMessageAsync(chatId, clientMsgId, replacement.PendingEnvelopes))
             throw new InvalidOperationException("Повторная E2EE-отправка осталась в очереди");
     }
@@ -942,6 +946,8 @@ public sealed class AppViewModel : ObservableObject
         }
     }
 
+    private const string EncryptedPlaceholder = "🔒 Требуется клиент с E2EE";
+
     private MessageItem MessageFromServer(ServerMessageDto message)
     {
         var mine = message.SenderId == _session?.User.Id;
@@ -952,7 +958,7 @@ public sealed class AppViewModel : ObservableObject
             ClientMsgId = message.ClientMsgId,
             ChatId = message.ChatId,
             SenderId = message.SenderId,
-            Text = "🔒 Требуется клиент с E2EE",
+            Text = EncryptedPlaceholder,
             CreatedAt = TextHelpers.ParseDate(message.CreatedAt),
             Mine = mine,
             Status = mine
@@ -998,6 +1004,7 @@ public sealed class AppViewModel : ObservableObject
                 (!string.IsNullOrWhiteSpace(next.ClientMsgId) && m.ClientMsgId == next.ClientMsgId));
             if (match is null) { target.Add(next); continue; }
             match.Id ??= next.Id;
+            if (match.Text == EncryptedPlaceholder) match.Text = next.Text;
             match.Status = StrongestStatus(match.Status, next.Status);
         }
         target.Sort((a, b) =>

@@ -21,13 +21,14 @@ public sealed class MessageItem : ObservableObject
 {
     private MessageStatus _status;
     private string _dayLabel = "";
+    private string _text = "";
 
     public required string LocalId { get; init; }
     public string? Id { get; set; }
     public string? ClientMsgId { get; init; }
     public required string ChatId { get; init; }
     public required string SenderId { get; init; }
-    public required string Text { get; init; }
+    public required string Text { get => _text; set => SetProperty(ref _text, value); }
     public required DateTimeOffset CreatedAt { get; init; }
     public required bool Mine { get; init; }
 

@@ -1,5 +1,3 @@
-using Microsoft.MixedReality.WebRTC;
-
 namespace Obtetix.Windows;
 
 public enum MessageStatus { Sending, Sent, Delivered, Received, Failed }

@@ -2,8 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Obtetix.Windows;
 
-using System.Text.Json.Serialization;
-
 public sealed record QrStartResponse(
     [property: JsonPropertyName("code")] string Code,
     [property: JsonPropertyName("qr_payload")] string QrPayload,

@@ -31,7 +31,6 @@ public static class CallMediaCapability
 
     public static IReadOnlyList<string> Normalize(IEnumerable<string> values) =>
         values.Where(value => value == InitialVideo || value == VideoUpgrade || value == RequiresSoftwareVp8)
-            .Cast<string>()
             .Distinct(StringComparer.Ordinal)
             .Order(StringComparer.Ordinal)
             .ToArray();

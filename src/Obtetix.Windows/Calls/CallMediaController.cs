@@ -1,6 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.MixedReality.WebRTC;
-
 namespace Obtetix.Windows;
 
 public enum CallMediaType { Audio, Video }

@@ -50,11 +50,11 @@ public static class QrCode
                     for (var dx = 0; dx < scale; dx++)
                     {
                         var pixelX = (y + border) * scale + dx;
-                        var pixelY = ((x + border) * scale + dy) * rowBytes + pixelX * 4;
-                        pixels[pixelY] = 0;
-                        pixels[pixelY + 1] = 0;
-                        pixels[pixelY + 2] = 0;
-                        pixels[pixelY + 3] = 255;
+                        var offset = ((x + border) * scale + dy) * rowBytes + pixelX * 4;
+                        pixels[offset] = 0;
+                        pixels[offset + 1] = 0;
+                        pixels[offset + 2] = 0;
+                        pixels[offset + 3] = 255;
                     }
                 }
             }
@@ -255,13 +255,12 @@ public static class QrCode
 
     private static int VersionBits()
     {
-        const int version = Version;
-        var rem = version;
+        var rem = Version;
         for (var i = 0; i < 12; i++)
         {
             rem = (rem << 1) ^ (((rem >> 11) & 1) * 0x1F25);
         }
-        return (version << 12) | (rem & 4095);
+        return (Version << 12) | (rem & 4095);
     }
 
     private static void DrawVersionBits(Matrix matrix)
@@ -290,7 +289,7 @@ public static class QrCode
             }
         }
 
-        var i2 = 0;
+        var bitIndex = 0;
         var up = true;
         for (var right = Size - 1; right >= 1; right -= 2)
         {
@@ -310,7 +309,7 @@ public static class QrCode
                         continue;
                     }
 
-                    var dark = i2 < bits.Count && bits[i2++];
+                    var dark = bitIndex < bits.Count && bits[bitIndex++];
                     matrix.Set(x, y, dark ^ MaskBit(x, y), false);
                 }
             }
